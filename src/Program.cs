@@ -80,9 +80,14 @@ namespace UpdateFirmware
                             serialPort.Write("X.N.0.0.0.0.0.0.");
                             // Waits until at least 10 bytes are buffered before reading, so a
                             // single ReadExisting call is expected to hold the whole reply; with
-                            // no reply this loop never ends.
+                            // no reply it gives up after 5 seconds as a board not connected.
+                            int waited = 0;
                             while (serialPort.BytesToRead < 10)
+                            {
+                                if (++waited > 50)
+                                    throw new TimeoutException();
                                 System.Threading.Thread.Sleep(100);
+                            }
                             input = serialPort.ReadExisting();
                             Console.WriteLine(input);
                         } while (input.Substring(0, 1) != "N");
@@ -160,6 +165,7 @@ namespace UpdateFirmware
                 catch (Exception e)
                 {
                     Console.WriteLine(e);
+                    errorExit();
                 }
 
             }

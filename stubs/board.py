@@ -1,6 +1,6 @@
 # Stand-in for the robot's board, which is a device: serves the firmware version query and an
 # ATmega328P's STK500v1 bootloader on a pseudo-terminal linked at PATH.
-# Usage: python3 stubs/board.py PATH VERSION
+# Usage: python3 stubs/board.py PATH VERSION (an empty VERSION leaves the query unanswered)
 import os, sys, tty
 
 QUERY = b"X.N.0.0.0.0.0.0."
@@ -25,7 +25,7 @@ while True:
         if command == QUERY[0]:
             if len(buffer) < len(QUERY):
                 break
-            if buffer.startswith(QUERY):
+            if buffer.startswith(QUERY) and version:
                 os.write(master, b"N" + version.encode() + b".0.0.0.0.0.0.")
             buffer = buffer[len(QUERY):]
             continue

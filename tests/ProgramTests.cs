@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace UpdateFirmware.Tests
@@ -63,6 +64,14 @@ namespace UpdateFirmware.Tests
             Assert.Contains("Version of the Firmware is 05", output);
             Assert.Contains("Flashing complete", output);
             Assert.Equal(0, exitCode);
+        }
+
+        [Fact(Timeout = 30000)]
+        public async Task SilentBoardEndsWithSupportMessage()
+        {
+            var (output, exitCode) = await Task.Run(() => run(""));
+            Assert.Contains("Error: SelmetoBot not connected", output);
+            Assert.Equal(1, exitCode);
         }
 
         [Theory]
