@@ -26,7 +26,7 @@ namespace UpdateFirmware
             string input = "";
             string ver = "";
             string comPort = "";
-            bool flag = false;
+            bool comPortFound = false;
 
             try
             {
@@ -39,7 +39,7 @@ namespace UpdateFirmware
                         // Takes the text after the first colon, so a line "Com:COM3" gives "COM3";
                         // a line with no colon throws and is reported as a settings file problem.
                         comPort = (line.Split(':')[1]);
-                        flag = true;
+                        comPortFound = true;
                         break;
                     }
                 }
@@ -54,7 +54,7 @@ namespace UpdateFirmware
 
             // Only reports the missing port; execution continues and the port open below fails
             // with an empty name.
-            if (!flag)
+            if (!comPortFound)
             {
                 Console.WriteLine("Error: Could not find Serial Port");
             }
