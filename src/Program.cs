@@ -116,11 +116,11 @@ namespace UpdateFirmware
            
 
 
-            var lines2 = File.ReadAllLines("currentVersion.txt");
-            Console.WriteLine("Firmware in the installer is " + lines2[0]);
+            var versionLines = File.ReadAllLines("currentVersion.txt");
+            Console.WriteLine("Firmware in the installer is " + versionLines[0]);
             // Compares as integers, so "09" and "9" count as equal; a non-numeric value in either
             // string throws here, outside any try block.
-            if (Convert.ToInt16(ver) < Convert.ToInt16(lines2[0]))
+            if (Convert.ToInt16(ver) < Convert.ToInt16(versionLines[0]))
             {
                  if (!File.Exists("avrdude.exe")) 
                     {
