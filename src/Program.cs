@@ -140,17 +140,17 @@ namespace UpdateFirmware
                     
                 try
                 {
-                    ProcessStartInfo p1 = new ProcessStartInfo();
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
 
-                    p1.CreateNoWindow = false;
-                    p1.UseShellExecute = false;
-                    p1.FileName = "avrdude.exe";
-                    p1.WindowStyle = ProcessWindowStyle.Hidden;
+                    startInfo.CreateNoWindow = false;
+                    startInfo.UseShellExecute = false;
+                    startInfo.FileName = "avrdude.exe";
+                    startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     // Reuses the port name from the settings file and the same 57600 baud used for
                     // the version query.
-                    p1.Arguments = "-p atmega328p -cstk500v1 -P" + comPort + " -b57600 -Uflash:w:selmetobot.hex";
+                    startInfo.Arguments = "-p atmega328p -cstk500v1 -P" + comPort + " -b57600 -Uflash:w:selmetobot.hex";
 
-                    Process pr = Process.Start(p1);
+                    Process pr = Process.Start(startInfo);
 
                     pr.WaitForExit();
                     if (pr.ExitCode == 0)
